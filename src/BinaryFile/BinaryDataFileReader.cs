@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using MelviRix.Log;
+using MelviRix.Lib.Math;
 using MelviRix.Data.BinaryFile.BlockInfo;
 using System.IO;
 using System.Runtime.InteropServices;

@@ -1,6 +1,5 @@
 using System;
 using System.Runtime.InteropServices;
-using MelviRix.Data.BinaryFile.CollectionData;
 namespace MelviRix.Data.BinaryFile.BlockInfo
 {
     #region enums

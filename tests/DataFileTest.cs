@@ -1,0 +1,110 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using MelviRix.Data.Core;
+using MelviRix.Data.Provider;
+
+namespace MelviRix.Data.Tests
+{
+    /// <summary>
+    /// Real files in a temporary folder of each test, tags of two channels (an Int32 and a
+    /// Double, 20 bytes a scan with statuses) and scans whose bytes follow their number.
+    /// </summary>
+    public abstract class DataFileTest : IDisposable
+    {
+        protected static readonly DateTime Start = new DateTime(2026, 12, 1, 8, 0, 0).AddTicks(1234560);
+        private readonly string dir = Directory.CreateTempSubdirectory("melvirix").FullName;
+
+        public void Dispose()
+        {
+            Directory.Delete(dir, true);
+        }
+
+        /// <summary>
+        /// An empty file, as the caller creates it before OpenWriter.
+        /// </summary>
+        protected string NewFile()
+        {
+            string path = Path.Combine(dir, Guid.NewGuid() + ".dat");
+            File.Create(path).Close();
+            return path;
+        }
+
+        protected static List<TagInfo> MakeTags()
+        {
+            TagInfo temp = new TagInfo { index = 0, tagNo = "TEMP", tagComment = "inlet temperature", decimalPoint = 1, dataType = 0, devChNo = 3, devIndex = 1 };
+            temp.channelInfo.no = 11;
+            temp.channelInfo.decimalPoint = 1;
+            temp.channelInfo.unit = "C";
+            temp.channelInfo.min = 0;
+            temp.channelInfo.max = 150;
+            temp.channelInfo.alarmTypes = new[] { 1, 2, 0, 0 };
+            temp.channelInfo.alarmValues = new[] { 20.5, 120.5, 0, 0 };
+            TagInfo flow = new TagInfo { index = 1, tagNo = "FLOW", tagComment = "main flow", decimalPoint = 2, dataType = 2, devChNo = 4, devIndex = 1 };
+            flow.channelInfo.no = 12;
+            flow.channelInfo.decimalPoint = 2;
+            flow.channelInfo.unit = "m3/h";
+            flow.channelInfo.max = 40;
+            return new List<TagInfo> { temp, flow };
+        }
+
+        protected static byte[] Scan(long no)
+        {
+            byte[] scan = new byte[20];
+            BitConverter.GetBytes((int)no * 10).CopyTo(scan, 4);
+            BitConverter.GetBytes(no * 0.25).CopyTo(scan, 12);
+            return scan;
+        }
+
+        protected static DataMark Mark(long no, string label)
+        {
+            return new DataMark { dataNo = no, dataTime = Start.AddSeconds(no * 0.5), groupMask = 5, label = label, time = Start.AddSeconds(no * 0.5 + 0.25) };
+        }
+
+        /// <summary>
+        /// A provider whose writer is open on a new file with its header written.
+        /// </summary>
+        protected FileDataProvider NewWriter(long originNo, out string path)
+        {
+            path = NewFile();
+            FileDataProvider provider = new FileDataProvider(MakeTags(), originNo, Start, 0.5, 1000);
+            provider.OpenWriter(path);
+            provider.WriteInfo();
+            return provider;
+        }
+
+        protected static void Append(FileDataProvider provider, long firstNo, int count)
+        {
+            for (long no = firstNo; no < firstNo + count; no++)
+            {
+                provider.AppendData(no, Scan(no));
+            }
+        }
+
+        /// <summary>
+        /// A whole file: scanNum scans from originNo and one mark per label, merged.
+        /// </summary>
+        protected string WriteFile(long originNo, int scanNum, params string[] labels)
+        {
+            string path;
+            FileDataProvider provider = NewWriter(originNo, out path);
+            Append(provider, originNo, scanNum);
+            provider.WriteData();
+            for (int i = 0; i < labels.Length; i++)
+            {
+                provider.AppendMark(Mark(originNo + i, labels[i]));
+            }
+            provider.WriteMark();
+            provider.CloseWriter();
+            provider.MergeMarkFile();
+            return path;
+        }
+
+        protected static FileDataProvider OpenRead(string path)
+        {
+            FileDataProvider reader = new FileDataProvider();
+            Assert.True(reader.OpenReader(path));
+            return reader;
+        }
+    }
+}
