@@ -56,6 +56,43 @@ namespace MelviRix.Data.Tests
             return scan;
         }
 
+        /// <summary>
+        /// The scans firstNo .. lastNo back to back.
+        /// </summary>
+        protected static byte[] Scans(long firstNo, long lastNo)
+        {
+            List<byte> bytes = new List<byte>();
+            for (long no = firstNo; no <= lastNo; no++)
+            {
+                bytes.AddRange(Scan(no));
+            }
+            return bytes.ToArray();
+        }
+
+        /// <summary>
+        /// What a number the file does not hold reads back as: each channel's status DATA_LACK.
+        /// </summary>
+        protected static byte[] LackScan()
+        {
+            byte[] scan = new byte[20];
+            BitConverter.GetBytes((int)StatusCode.DATA_LACK).CopyTo(scan, 0);
+            BitConverter.GetBytes((int)StatusCode.DATA_LACK).CopyTo(scan, 8);
+            return scan;
+        }
+
+        /// <summary>
+        /// Positions of the file's top-level blocks by kind, walked by the sizes in their headers.
+        /// </summary>
+        protected static List<(int kind, int pos)> Blocks(byte[] file)
+        {
+            List<(int, int)> blocks = new List<(int, int)>();
+            for (int pos = 0; pos < file.Length; pos += BitConverter.ToInt32(file, pos))
+            {
+                blocks.Add((BitConverter.ToInt32(file, pos + 8), pos));
+            }
+            return blocks;
+        }
+
         protected static DataMark Mark(long no, string label)
         {
             return new DataMark { dataNo = no, dataTime = Start.AddSeconds(no * 0.5), groupMask = 5, label = label, time = Start.AddSeconds(no * 0.5 + 0.25) };
@@ -97,6 +134,28 @@ namespace MelviRix.Data.Tests
             provider.WriteMark();
             provider.CloseWriter();
             provider.MergeMarkFile();
+            return path;
+        }
+
+        /// <summary>
+        /// A file of scans 0..39, a mark at 5, a gap block over 40..59 from ExtendProvider(60), then
+        /// scans 60..79 and a mark at 65.
+        /// </summary>
+        protected string WriteGapFile()
+        {
+            string path;
+            FileDataProvider writer = NewWriter(0, out path);
+            Append(writer, 0, 40);
+            writer.WriteData();
+            writer.AppendMark(Mark(5, "before"));
+            writer.WriteMark();
+            Assert.True(writer.ExtendProvider(60, 1000));
+            Append(writer, 60, 20);
+            writer.WriteData();
+            writer.AppendMark(Mark(65, "after"));
+            writer.WriteMark();
+            writer.CloseWriter();
+            writer.MergeMarkFile();
             return path;
         }
 

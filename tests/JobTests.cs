@@ -1,8 +1,12 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
+using System.Linq;
+using System.Text;
 using System.Threading;
 using MelviRix.Data.Core;
 using MelviRix.Data.Provider;
+using MelviRix.Lib.Math;
 
 namespace MelviRix.Data.Tests
 {
@@ -17,23 +21,21 @@ namespace MelviRix.Data.Tests
             string path = WriteFile(0, 3, "start", "stop");
 
             byte[] file = File.ReadAllBytes(path);
-            int pos = 0;
-            foreach (int kind in new[] { 1, 2, 3, 7, 9 })
-            {
-                Assert.Equal(kind, BitConverter.ToInt32(file, pos + 8));
-                pos += BitConverter.ToInt32(file, pos);
-            }
+            var blocks = Blocks(file);
+            Assert.Equal(new[] { 1, 2, 3, 7, 9, 13 }, blocks.Select(block => block.kind));
             // The data block: its header blocks (176 bytes + 16 a channel), then each scan padded to 24 bytes.
-            int dataBlockPos = pos - (176 + 32 + 3 * 24);
+            int dataBlockPos = blocks[4].pos;
+            Assert.Equal(176 + 32 + 3 * 24, blocks[5].pos - dataBlockPos);
             Assert.Equal(3, BitConverter.ToInt32(file, dataBlockPos + 60));
             for (int no = 0; no < 3; no++)
             {
                 Assert.Equal(Scan(no), file.AsSpan(dataBlockPos + 208 + no * 24, 20).ToArray());
             }
-            Assert.Equal(13, BitConverter.ToInt32(file, pos + 8));
-            Assert.Equal(2, BitConverter.ToInt32(file, pos + 56));
-            Assert.Equal(15, BitConverter.ToInt32(file, pos + 72 + 8));
-            Assert.Equal(pos + 72 + 2 * 200, file.Length);
+            // The mark block counts its text marks, which follow it to the end of the file.
+            int markPos = blocks[5].pos;
+            Assert.Equal(72 + 2 * 200, file.Length - markPos);
+            Assert.Equal(2, BitConverter.ToInt32(file, markPos + 56));
+            Assert.Equal((15, 15), (BitConverter.ToInt32(file, markPos + 72 + 8), BitConverter.ToInt32(file, markPos + 272 + 8)));
             Assert.False(File.Exists(path + ".mrk"));
         }
 
@@ -65,6 +67,8 @@ namespace MelviRix.Data.Tests
             writer.WriteInfo();
             Append(writer, 0, 4);
             writer.WriteData();
+            writer.AppendMark(Mark(1, "start"));
+            writer.WriteMark();
             writer.CloseWriter();
             writer.MergeMarkFile();
 
@@ -81,7 +85,7 @@ namespace MelviRix.Data.Tests
                 Assert.Equal(expected.channelInfo.alarmTypes, actual.channelInfo.alarmTypes);
                 Assert.Equal(expected.channelInfo.alarmValues, actual.channelInfo.alarmValues);
             }
-            Assert.Equal(("ML-200", "line 3", 2, startGuid, fileGuid, 4L), (reader.ModelCode, reader.FileHeaderStr, reader.Index, reader.StartGuid, reader.FileGuid, reader.FileDataNum));
+            Assert.Equal(("ML-200", "line 3", 2, startGuid, fileGuid, 4L, 1L), (reader.ModelCode, reader.FileHeaderStr, reader.Index, reader.StartGuid, reader.FileGuid, reader.FileDataNum, reader.FileMarkNum));
             Assert.True(reader.DispSetting.groups[0].use && reader.DispSetting.groups[1].use);
             Assert.False(reader.DispSetting.groups[2].use);
             WaveSetting read = reader.DispSetting.groups[1].waves[0];
@@ -100,15 +104,101 @@ namespace MelviRix.Data.Tests
 
             FileDataProvider reader = OpenRead(path);
             Assert.True(reader.ReadInfo());
-            Assert.True(reader.ReadMark(0));
+            // From the second mark to the last, then the first one alone.
+            Assert.True(reader.ReadMark(1));
+            Assert.True(reader.ReadMark(0, 1));
 
             Assert.Equal(3, reader.Marks.Count);
-            string[] labels = { "start", "valve", "stop" };
+            string[] labels = { "valve", "stop", "start" };
+            long[] numbers = { 1, 2, 0 };
             for (int i = 0; i < 3; i++)
             {
-                DataMark expected = Mark(i, labels[i]), actual = reader.Marks[i];
+                DataMark expected = Mark(numbers[i], labels[i]), actual = reader.Marks[i];
                 Assert.Equal((expected.dataNo, expected.dataTime, expected.groupMask, expected.label, expected.time),
                     (actual.dataNo, actual.dataTime, actual.groupMask, actual.label, actual.time));
+            }
+        }
+
+        [Fact]
+        public void ReadData_FillsTheBufferWithTheStoredScans()
+        {
+            string path = WriteFile(1000, 30);
+
+            FileDataProvider reader = OpenRead(path);
+            Assert.True(reader.ReadInfo());
+            // Ten scans, then on from there to the end.
+            Assert.True(reader.ReadData(1000, 10));
+            Assert.True(reader.ReadData(1010));
+
+            long startNo, endNo;
+            reader.GetDataRange(out startNo, out endNo);
+            Assert.Equal((1000L, 1029L), (startNo, endNo));
+            for (long no = 1000; no <= 1029; no++)
+            {
+                Assert.Equal(Scan(no), reader.GetScanData(no));
+            }
+        }
+
+        [Fact]
+        public void ReadDataIntoArray_ClampsTheRangeToTheFile()
+        {
+            string path = WriteFile(1000, 30);
+
+            FileDataProvider reader = OpenRead(path);
+            Assert.True(reader.ReadInfo());
+            long startNo = 990, endNo = 1100;
+            byte[] data;
+            Assert.True(reader.ReadData(ref startNo, ref endNo, out data));
+
+            Assert.Equal((1000L, 1029L), (startNo, endNo));
+            Assert.Equal(Scans(1000, 1029), data);
+        }
+
+        [Fact]
+        public void NewDataOrMarkAdded_TellsWhetherAnythingIsUnsaved()
+        {
+            string path;
+            FileDataProvider writer = NewWriter(1000, out path);
+            Assert.False(writer.NewDataOrMarkAdded);
+            Append(writer, 1000, 5);
+            Assert.True(writer.NewDataOrMarkAdded);
+            writer.WriteData();
+            Assert.False(writer.NewDataOrMarkAdded);
+            writer.AppendMark(Mark(1002, "valve"));
+            Assert.True(writer.NewDataOrMarkAdded);
+            writer.WriteMark();
+            Assert.False(writer.NewDataOrMarkAdded);
+            writer.CloseWriter();
+        }
+
+        [Fact]
+        public void DamagedOrForeignFile_IsRefused()
+        {
+            string path = WriteFile(0, 5, "start");
+            byte[] good = File.ReadAllBytes(path);
+            var blocks = Blocks(good);
+            // A byte flipped in the body of the id, info, group and data blocks, and another
+            // format mark under a valid CRC.
+            var damages = new List<(string what, byte[] bytes, bool summaryRefused)>();
+            foreach ((int kind, int offset, bool summaryRefused) in new[] { (1, 24, true), (2, 24 + 40, false), (3, 48 + 40, false), (9, 48 + 8, true) })
+            {
+                byte[] bad = (byte[])good.Clone();
+                bad[blocks.First(block => block.kind == kind).pos + offset] ^= 0x10;
+                damages.Add(("kind " + kind, bad, summaryRefused));
+            }
+            byte[] foreign = (byte[])good.Clone();
+            Encoding.ASCII.GetBytes("FOREIGN\0").CopyTo(foreign, 24);
+            BitConverter.GetBytes(CRC16.CalBodyCrcWithBlockBytes(foreign.AsSpan(0, 40).ToArray())).CopyTo(foreign, 38);
+            damages.Add(("format mark", foreign, true));
+
+            foreach ((string what, byte[] bytes, bool summaryRefused) in damages)
+            {
+                File.WriteAllBytes(path, bytes);
+                Assert.False(OpenRead(path).ReadInfo(), what);
+                if (summaryRefused)
+                {
+                    Assert.False(OpenRead(path).ReadDataFileInfo(out _, out _, out _, out _), what);
+                }
             }
         }
 

@@ -25,8 +25,12 @@ namespace MelviRix.Data.BinaryFile
         private long comChannelBlockPos = 0;
         private long comDataBlockPos = 0;
         /// <summary>
-        /// Set by ParseComDataBlockBytes from the data block size; ReadComMarkBlockBytes relies on
-        /// it.
+        /// Offset of the data block last read by ReadComDataBlockBytes, from the first data block.
+        /// </summary>
+        private long comDataBlockOffset = 0;
+        /// <summary>
+        /// Set by ParseComDataBlockBytes from the data block's offset and size; ReadComMarkBlockBytes
+        /// relies on it.
         /// </summary>
         public long comMarkBlockPos = 0;
         private long dataStartPos = 0;
@@ -110,6 +114,7 @@ namespace MelviRix.Data.BinaryFile
 
         public void ReadComDataBlockBytes(long comDataBlockOffset, out byte[] comDataBlockBytes)
         {
+            this.comDataBlockOffset = comDataBlockOffset;
             binaryReader.BaseStream.Seek(comDataBlockPos + comDataBlockOffset, SeekOrigin.Begin);
             // Fixed prefix of the data block: two block headers, the data info block, 40 bytes,
             // and two 8-byte values per channel; with 4 channels the last term is 64 bytes.
@@ -298,7 +303,7 @@ namespace MelviRix.Data.BinaryFile
             if (headerCrcStatus == 1)
                 headerCrcStatus = GetHeaderCrcStatus(scanHeaderBytes, comDataBlock.scanDataBlockHeader.headerCrc);
             //record comMarkBlockPos
-            comMarkBlockPos = comDataBlockPos + comDataBlock.blockHeader.size;
+            comMarkBlockPos = comDataBlockPos + comDataBlockOffset + comDataBlock.blockHeader.size;
 
             return bRet;
         }

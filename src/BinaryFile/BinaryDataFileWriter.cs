@@ -432,7 +432,8 @@ namespace MelviRix.Data.BinaryFile
             UInt16 markBlockBodyCrc = CRC16.CalBodyCrcWithBlockBytes(markinfoBlockBytes);
             binaryWriter.BaseStream.Seek(22, SeekOrigin.Begin);            
             binaryWriter.Write(markBlockHeaderCrc);        
-            binaryWriter.BaseStream.Seek(46, SeekOrigin.Begin);
+            // The mark info's body CRC sits in its footer, the last 2 bytes of the mark block.
+            binaryWriter.BaseStream.Seek(markblockLen - 2, SeekOrigin.Begin);
             binaryWriter.Write(markBlockBodyCrc);
             return ret;
         }

@@ -179,6 +179,7 @@ namespace MelviRix.Data.Provider
         {
             path = "";
             marks = new List<DataMark>();
+            comDataBlockList = new List<SComDataBlock>();
             binaryFileWriter = new BinaryDataFileWriter();
             binaryFileReader = new BinaryDataFileReader();
             binaryMarkFileWriter = new BinaryDataFileWriter();
@@ -340,6 +341,7 @@ namespace MelviRix.Data.Provider
                         int markInfoBlockResult;
                         int markBlockResult;
                         binaryFileReader.ParseComMarkBlockBytes(bytes, out comMarkBlock, out markInfoBlockResult, out markBlockResult);
+                        FileMarkNum = (long)comMarkBlock.markInfoBlock.markNum;
                         // Both parse results must be non-zero for the mark block to count as read.
                         if (markInfoBlockResult != 0 && markBlockResult != 0)
                         {
@@ -375,17 +377,12 @@ namespace MelviRix.Data.Provider
                 return false;
             }
 
-            long endNo;
             if (requestDataNum == -1)
             {
-                endNo = endDataNo;
+                requestDataNum = (int)(endDataNo - startNo + 1);
             }
-            else
-            {
-                // This end is exclusive of nothing; it is startNo plus the count. It is clamped
-                // per block below and again by dataOffset against requestDataNum.
-                endNo = startNo + requestDataNum;
-            }
+            // The last wanted number; it is clamped per block below.
+            long endNo = startNo + requestDataNum - 1;
 
             long bufStartNo, bufEndNo;
             GetDataRange(out bufStartNo, out bufEndNo);
@@ -393,6 +390,8 @@ namespace MelviRix.Data.Provider
             // Appended scans go right after the current buffer end, so the buffer keeps its
             // numbering continuous.
             long dataOffset = bufEndNo + 1;
+            // The count, not the data number, limits the read.
+            long dataEndOffset = dataOffset + requestDataNum;
             int comDataBlockStartIndex = FindComDataBlockIndex(startNo);
             int comDataBlockEndIndex = FindComDataBlockIndex(endNo);
 
@@ -435,7 +434,7 @@ namespace MelviRix.Data.Provider
                     // + 1 = 257 scans per call.
                     long readPerTime = 10 * 1024 / dataSize + 1;
                     long dataIndex = 0;
-                    while (dataIndex < comRequestDataNum && dataOffset < requestDataNum && ret)
+                    while (dataIndex < comRequestDataNum && dataOffset < dataEndOffset && ret)
                     {
                         try
                         {
@@ -453,7 +452,7 @@ namespace MelviRix.Data.Provider
                             // overall count.
                             readPerTime = comRequestDataNum - dataIndex > readPerTime ? readPerTime : comRequestDataNum - dataIndex;
                             readPerTime = canReadNum > readPerTime ? readPerTime : canReadNum;
-                            readPerTime = requestDataNum - dataOffset > readPerTime ? readPerTime : requestDataNum - dataOffset;
+                            readPerTime = dataEndOffset - dataOffset > readPerTime ? readPerTime : dataEndOffset - dataOffset;
                             // Scan bytes start at a fixed header length plus 16 bytes per channel
                             // after the block's offset. WriteScanData and AddNew*ComDataBlock use
                             // the same constants for block sizes, so all of them must change
@@ -587,8 +586,8 @@ namespace MelviRix.Data.Provider
 
         /// <summary>
         /// Loads marks [index, index + markNum) from the mark block into marks. markNum of -1 reads
-        /// every mark from the block. A count that runs past the end is cut to what remains, and an
-        /// index past the last mark returns false.
+        /// the marks from index to the last. A count that runs past the end is cut to what remains,
+        /// and an index past the last mark returns false.
         /// </summary>
         public bool ReadMark(int index, int markNum = -1)
         {
@@ -602,7 +601,7 @@ namespace MelviRix.Data.Provider
             {
                 if (markNum == -1)
                 {
-                    markNum = (int)comMarkBlock.markInfoBlock.markNum;
+                    markNum = (int)comMarkBlock.markInfoBlock.markNum - index;
                 }
                 else
                 {
@@ -1104,12 +1103,12 @@ namespace MelviRix.Data.Provider
                 comChannelBlock.channelBlocks[i].channelName = GetUtf8BytesFromStr(channel.GetTagInfo().tagNo, System.Text.Encoding.Unicode, 48, 15);
                 comChannelBlock.channelBlocks[i].tagName = GetUtf8BytesFromStr(channel.GetTagInfo().tagComment, System.Text.Encoding.Unicode, 96, 30);
                 TagInfo tag = channel.GetTagInfo();
-                // Limits and alarm values are stored as integers scaled by 10^decimalPoint. For
-                // example, 12.34 with 2 decimals is stored as 1234. CreateChWithBlocks divides by
-                // the same factor.
+                // Limits and alarm values are stored as signed integers scaled by 10^decimalPoint and
+                // rounded. For example, 12.34 with 2 decimals is stored as 1234. CreateChWithBlocks
+                // divides by the same factor.
                 double factor = Math.Pow(10, tag.decimalPoint);
-                comChannelBlock.channelBlocks[i].scaleLower = (uint)(tag.channelInfo.min * factor);
-                comChannelBlock.channelBlocks[i].scaleUpper = (uint)(tag.channelInfo.max * factor);
+                comChannelBlock.channelBlocks[i].scaleLower = (uint)(int)Math.Round(tag.channelInfo.min * factor);
+                comChannelBlock.channelBlocks[i].scaleUpper = (uint)(int)Math.Round(tag.channelInfo.max * factor);
                 // These two fields carry the device channel number and the device index;
                 // CreateChWithBlocks reads them back from the same fields.
                 comChannelBlock.channelBlocks[i].mantissaLower = (uint)channel.GetTagInfo().devChNo;
@@ -1123,7 +1122,7 @@ namespace MelviRix.Data.Provider
                 {
                     comChannelBlock.channelBlocks[i].alarmSetting[j].kind = (byte)tag.channelInfo.alarmTypes[j];
                     comChannelBlock.channelBlocks[i].alarmSetting[j].pad = new byte[3];
-                    comChannelBlock.channelBlocks[i].alarmSetting[j].value = (uint)(tag.channelInfo.alarmValues[j] * factor);
+                    comChannelBlock.channelBlocks[i].alarmSetting[j].value = (uint)(int)Math.Round(tag.channelInfo.alarmValues[j] * factor);
                     comChannelBlock.channelBlocks[i].alarmSetting[j].color = 0;
                 }
                 comChannelBlock.channelBlocks[i].blockHeader = MakeBlockHeader((uint)System.Runtime.InteropServices.Marshal.SizeOf(comChannelBlock.channelBlocks[i]), 0, 1, BlockKind.BLK_Channel, BlockVersion.R10101);
@@ -1487,7 +1486,7 @@ namespace MelviRix.Data.Provider
                 for (int j = 0; j < 4; j++)
                 {
                     tag.channelInfo.alarmTypes[j] = comChannelBlock.channelBlocks[i].alarmSetting[j].kind;
-                    tag.channelInfo.alarmValues[j] = comChannelBlock.channelBlocks[i].alarmSetting[j].value * factor;
+                    tag.channelInfo.alarmValues[j] = (int)comChannelBlock.channelBlocks[i].alarmSetting[j].value * factor;
                 }
                 tags.Add(tag);
             }
@@ -1516,7 +1515,6 @@ namespace MelviRix.Data.Provider
 
 
             FileDataNum = GetDataNum();
-            FileMarkNum = (long)comMarkBlock.markInfoBlock.markNum;
 
             return ret;
         }
@@ -1561,7 +1559,7 @@ namespace MelviRix.Data.Provider
         private DateTime GetDateTime(STimeType time)
         {
             DateTime startTimeStruct = new System.DateTime(1970, 1, 1, 0, 0, 0);
-            TimeSpan ts = TimeSpan.FromTicks((long)(time.time * Math.Pow(10, 7) + (int)(time.milliSecond * Math.Pow(10, 4)) + (int)(time.microSecond * Math.Pow(10, 1))));
+            TimeSpan ts = TimeSpan.FromTicks((long)time.time * 10000000 + time.milliSecond * 10000L + time.microSecond * 10L);
             return startTimeStruct + ts;
         }
 
@@ -1742,8 +1740,8 @@ namespace MelviRix.Data.Provider
         }
 
         /// <summary>
-        /// True when the buffer ends past the scans counted in the file, or when there are more
-        /// marks than the file holds. It compares the buffer end number with FileDataNum - 1.
+        /// True when the buffer ends past the scans written to the file, or when there are more
+        /// marks than the file holds.
         /// </summary>
         public bool NewDataOrMarkAdded
         {
@@ -1751,7 +1749,7 @@ namespace MelviRix.Data.Provider
             {
                     long startNo, endNo;
                     GetDataRange(out startNo, out endNo);
-                    return (endNo > FileDataNum - 1) || Marks.Count > FileMarkNum;
+                    return (endNo >= lastWriteDataPos) || Marks.Count > FileMarkNum;
             }
         }
 
@@ -1789,8 +1787,7 @@ namespace MelviRix.Data.Provider
 
         /// <summary>
         /// Returns the index of the block holding dataNo, clamped to the first or last block when
-        /// dataNo is out of range. The match also accepts startSerial + dataNum, one past a block's
-        /// end, so a number at a boundary resolves to the earlier block.
+        /// dataNo is out of range.
         /// </summary>
         private int FindComDataBlockIndex(long dataNo)
         {
@@ -1802,7 +1799,7 @@ namespace MelviRix.Data.Provider
             {
                 return comDataBlockList.Count - 1;
             }
-            return comDataBlockList.FindIndex((item) => { return item.dataInfoBlock.startSerial <= (ulong)dataNo && item.dataInfoBlock.startSerial + item.dataInfoBlock.dataNum >= (ulong)dataNo; });
+            return comDataBlockList.FindIndex((item) => { return item.dataInfoBlock.startSerial <= (ulong)dataNo && item.dataInfoBlock.startSerial + item.dataInfoBlock.dataNum > (ulong)dataNo; });
         }
 
         /// <summary>
