@@ -13,6 +13,100 @@ namespace MelviRix.Data.Tests
     public class ContinueTests : DataFileTest
     {
         [Fact]
+        public void RewriteInterval_ChangesEveryDataBlockAndKeepsTheFileReadable()
+        {
+            string path;
+            FileDataProvider writer = NewWriter(0, out path);
+            Append(writer, 0, 10);
+            writer.WriteData();
+            Assert.True(writer.ExtendProvider(10, 1000));
+            Append(writer, 10, 10);
+            writer.WriteData();
+            Assert.True(writer.RewriteInterval(0.25));
+            writer.CloseWriter();
+            writer.MergeMarkFile();
+
+            var dataBlocks = Blocks(File.ReadAllBytes(path)).Where(block => block.kind == 9).ToList();
+            Assert.Equal(2, dataBlocks.Count);
+            Assert.All(dataBlocks, block => Assert.Equal(250000, BitConverter.ToInt32(File.ReadAllBytes(path), block.pos + 24 + 32)));
+            double interval;
+            Assert.True(OpenRead(path).ReadDataFileInfo(out _, out interval, out _, out _));
+            Assert.Equal(0.25, interval);
+            Assert.True(OpenRead(path).ReadInfo());
+        }
+
+        [Fact]
+        public void OpenContinueWriter_AppendsScansAndMarksAfterTheStoredOnes()
+        {
+            // The first writer stops before MergeMarkFile: its marks stay in the side file.
+            string path;
+            FileDataProvider first = NewWriter(0, out path);
+            Append(first, 0, 50);
+            first.WriteData();
+            first.AppendMark(Mark(10, "old"));
+            first.WriteMark();
+            first.CloseWriter();
+
+            FileDataProvider next = new FileDataProvider();
+            Assert.True(next.OpenContinueWriter(path, 1000));
+            Assert.Equal(50, next.NextNo);
+            Assert.False(next.NewDataOrMarkAdded);
+            Append(next, 50, 30);
+            next.WriteData();
+            next.AppendMark(Mark(60, "new"));
+            next.WriteMark();
+            next.CloseWriter();
+            next.MergeMarkFile();
+
+            FileDataProvider reader = OpenRead(path);
+            Assert.True(reader.ReadInfo());
+            Assert.Equal((80L, 2L), (reader.FileDataNum, reader.FileMarkNum));
+            Assert.True(reader.ReadData(0));
+            for (long no = 0; no < 80; no++)
+            {
+                Assert.Equal(Scan(no), reader.GetScanData(no));
+            }
+            Assert.True(reader.ReadMark(0));
+            Assert.Equal(new[] { (10L, "old"), (60L, "new") }, reader.Marks.Select(mark => (mark.dataNo, mark.label)));
+        }
+
+        [Fact]
+        public void RecoverFile_PutsTheSideFilesMarksInTheFile()
+        {
+            string path;
+            FileDataProvider writer = NewWriter(0, out path);
+            Append(writer, 0, 20);
+            writer.WriteData();
+            writer.AppendMark(Mark(3, "left over"));
+            writer.WriteMark();
+            writer.CloseWriter();
+
+            new FileDataProvider().RecoverFile(path, path + ".mrk");
+
+            Assert.False(File.Exists(path + ".mrk"));
+            FileDataProvider reader = OpenRead(path);
+            Assert.True(reader.ReadInfo());
+            Assert.True(reader.ReadMark(0));
+            Assert.Equal(new[] { (3L, "left over") }, reader.Marks.Select(mark => (mark.dataNo, mark.label)));
+        }
+
+        [Fact]
+        public void FileClosedWithoutScans_KeepsItsMarksReadable()
+        {
+            string path;
+            FileDataProvider writer = NewWriter(0, out path);
+            writer.AppendMark(Mark(0, "armed"));
+            writer.WriteMark();
+            writer.CloseWriter();
+            writer.MergeMarkFile();
+
+            FileDataProvider reader = OpenRead(path);
+            Assert.True(reader.ReadInfo());
+            Assert.True(reader.ReadMark(0));
+            Assert.Equal("armed", Assert.Single(reader.Marks).label);
+        }
+
+        [Fact]
         public void ExtendProvider_ReadsTheGapAsLackScansAndKeepsLaterScansAndMarks()
         {
             string path = WriteGapFile();

@@ -81,13 +81,15 @@ namespace MelviRix.Data.Tests
         }
 
         /// <summary>
-        /// Positions of the file's top-level blocks by kind, walked by the sizes in their headers.
+        /// Positions of the file's top-level blocks by kind, walked by the sizes in their headers up
+        /// to a block of size 0, as a mark block is before the first WriteMark.
         /// </summary>
         protected static List<(int kind, int pos)> Blocks(byte[] file)
         {
             List<(int, int)> blocks = new List<(int, int)>();
-            for (int pos = 0; pos < file.Length; pos += BitConverter.ToInt32(file, pos))
+            for (int pos = 0, size = 1; pos < file.Length && size > 0; pos += size)
             {
+                size = BitConverter.ToInt32(file, pos);
                 blocks.Add((BitConverter.ToInt32(file, pos + 8), pos));
             }
             return blocks;

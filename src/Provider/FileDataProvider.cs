@@ -721,10 +721,10 @@ namespace MelviRix.Data.Provider
 
         /// <summary>
         /// Resumes writing a file that was not closed cleanly. It reads the headers with
-        /// continueWrite so the channels start at the next number after the stored data. It reloads
-        /// the stored marks so that new marks are appended after them. It records the block
-        /// positions before closing the reader, then reopens the file for writing at those
-        /// positions.
+        /// continueWrite so the channels start at the next number after the stored data. A provider
+        /// without a side file of its own reloads the stored marks from the one the interrupted
+        /// writer left, so that new marks are appended after them. It records the block positions
+        /// before closing the reader, then reopens the file for writing at those positions.
         /// </summary>
         public bool OpenContinueWriter(string path, int maxDataNum)
         {
@@ -732,10 +732,25 @@ namespace MelviRix.Data.Provider
             this.path = path;
             if (OpenReader(path) && ReadMainInfo(true, maxDataNum))
             {
-                ReadMark(0);
                 long comChannelBlockPos, comDataBlockPos, dataStartPos;
                 binaryFileReader.GetBlockPos(out comChannelBlockPos, out comDataBlockPos, out dataStartPos);
                 CloseReader();
+                if (!System.IO.File.Exists(markTempFilePath) && System.IO.File.Exists(path + ".mrk"))
+                {
+                    // The side file starts with its mark block. OpenWriter keeps the file once
+                    // markTempFilePath names it.
+                    markTempFilePath = path + ".mrk";
+                    binaryFileReader.Open(markTempFilePath);
+                    binaryFileReader.comMarkBlockPos = 0;
+                    byte[] bytes;
+                    int markInfoBlockResult, markBlockResult;
+                    binaryFileReader.ReadComMarkBlockBytes(out bytes);
+                    binaryFileReader.ParseComMarkBlockBytes(bytes, out comMarkBlock, out markInfoBlockResult, out markBlockResult);
+                    FileMarkNum = (long)comMarkBlock.markInfoBlock.markNum;
+                    ReadMark(0);
+                    lastWriteMarkPos = marks.Count;
+                    CloseReader();
+                }
                 ret = OpenWriter(path, comChannelBlockPos, comDataBlockPos, dataStartPos);
             }
             else
@@ -1203,7 +1218,9 @@ namespace MelviRix.Data.Provider
                 comDataBlock.scanInfoBlock.scan_Info[i].dataOffset = 0;
             }
 
-            comDataBlock.blockHeader = MakeBlockHeader((uint)System.Runtime.InteropServices.Marshal.SizeOf(typeof(SComDataBlock)), 1, 0, BlockKind.BLK_COM_Data, BlockVersion.R10101);
+            // The header blocks of an empty data block, as WriteScanData, ReadData and
+            // AddNew*ComDataBlock size it.
+            comDataBlock.blockHeader = MakeBlockHeader((uint)(176 + TagNum * 16), 1, 0, BlockKind.BLK_COM_Data, BlockVersion.R10101);
             return comDataBlock;
         }
 
@@ -1497,6 +1514,9 @@ namespace MelviRix.Data.Provider
             if (continueWrite)
             {
                 originNo = GetEndDataNo() + 1;
+                // WriteScanData sizes the last block from this count, so it goes on from what
+                // the block holds.
+                currentBlockDataNum = comDataBlockList.Last().dataInfoBlock.dataNum;
                 originTime = GetDateTime(comDataBlockList.Last().dataInfoBlock.startTime).AddSeconds(comDataBlockList.Last().dataInfoBlock.dataNum * interval);
             }
             else
