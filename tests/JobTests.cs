@@ -177,8 +177,8 @@ namespace MelviRix.Data.Tests
             string path = WriteFile(0, 5, "start");
             byte[] good = File.ReadAllBytes(path);
             var blocks = Blocks(good);
-            // A byte flipped in the body of the id, info, group and data blocks, and another
-            // format mark under a valid CRC.
+            // A byte flipped in the body of the id, info, group and data blocks, another format
+            // mark under a valid CRC, and a file that ends early.
             var damages = new List<(string what, byte[] bytes, bool summaryRefused)>();
             foreach ((int kind, int offset, bool summaryRefused) in new[] { (1, 24, true), (2, 24 + 40, false), (3, 48 + 40, false), (9, 48 + 8, true) })
             {
@@ -190,6 +190,7 @@ namespace MelviRix.Data.Tests
             Encoding.ASCII.GetBytes("FOREIGN\0").CopyTo(foreign, 24);
             BitConverter.GetBytes(CRC16.CalBodyCrcWithBlockBytes(foreign.AsSpan(0, 40).ToArray())).CopyTo(foreign, 38);
             damages.Add(("format mark", foreign, true));
+            damages.Add(("cut inside the info block", good.AsSpan(0, 100).ToArray(), true));
 
             foreach ((string what, byte[] bytes, bool summaryRefused) in damages)
             {

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using MelviRix.Data.BinaryFile;
 using MelviRix.Data.BinaryFile.BlockInfo;
 using MelviRix.Data.Core;
@@ -34,6 +35,28 @@ namespace MelviRix.Data.Tests
             Assert.True(reader.ReadData(ref startNo, ref endNo, out data));
             Assert.Equal(LackScan(), data.AsSpan(0, 20).ToArray());
             Assert.Equal(Scan(60), data.AsSpan(20 * 20, 20).ToArray());
+        }
+
+        [Fact]
+        public void WriteData_WritesNumbersTheBufferDroppedOrSkippedAsLackScans()
+        {
+            // A buffer of 5 scans: 0..2 are dropped by the time WriteData runs, 3 was never appended.
+            string path = NewFile();
+            FileDataProvider writer = new FileDataProvider(MakeTags(), 0, Start, 0.5, 5);
+            writer.OpenWriter(path);
+            writer.WriteInfo();
+            Append(writer, 0, 3);
+            Append(writer, 4, 4);
+            writer.WriteData();
+            writer.CloseWriter();
+            writer.MergeMarkFile();
+
+            FileDataProvider reader = OpenRead(path);
+            Assert.True(reader.ReadInfo());
+            long startNo = 0, endNo = 7;
+            byte[] data;
+            Assert.True(reader.ReadData(ref startNo, ref endNo, out data));
+            Assert.Equal(Enumerable.Repeat(LackScan(), 4).SelectMany(scan => scan).Concat(Scans(4, 7)), data);
         }
 
         [Fact]
