@@ -40,12 +40,7 @@ namespace MelviRix.Data.Tests
         {
             // The first writer stops before MergeMarkFile: its marks stay in the side file.
             string path;
-            FileDataProvider first = NewWriter(0, out path);
-            Append(first, 0, 50);
-            first.WriteData();
-            first.AppendMark(Mark(10, "old"));
-            first.WriteMark();
-            first.CloseWriter();
+            WriteUnmerged(0, 50, out path, "old");
 
             FileDataProvider next = new FileDataProvider();
             Assert.True(next.OpenContinueWriter(path, 1000));
@@ -67,19 +62,14 @@ namespace MelviRix.Data.Tests
                 Assert.Equal(Scan(no), reader.GetScanData(no));
             }
             Assert.True(reader.ReadMark(0));
-            Assert.Equal(new[] { (10L, "old"), (60L, "new") }, reader.Marks.Select(mark => (mark.dataNo, mark.label)));
+            Assert.Equal(new[] { (0L, "old"), (60L, "new") }, reader.Marks.Select(mark => (mark.dataNo, mark.label)));
         }
 
         [Fact]
         public void RecoverFile_PutsTheSideFilesMarksInTheFile()
         {
             string path;
-            FileDataProvider writer = NewWriter(0, out path);
-            Append(writer, 0, 20);
-            writer.WriteData();
-            writer.AppendMark(Mark(3, "left over"));
-            writer.WriteMark();
-            writer.CloseWriter();
+            WriteUnmerged(0, 20, out path, "left over");
 
             new FileDataProvider().RecoverFile(path, path + ".mrk");
 
@@ -87,18 +77,13 @@ namespace MelviRix.Data.Tests
             FileDataProvider reader = OpenRead(path);
             Assert.True(reader.ReadInfo());
             Assert.True(reader.ReadMark(0));
-            Assert.Equal(new[] { (3L, "left over") }, reader.Marks.Select(mark => (mark.dataNo, mark.label)));
+            Assert.Equal(new[] { (0L, "left over") }, reader.Marks.Select(mark => (mark.dataNo, mark.label)));
         }
 
         [Fact]
         public void FileClosedWithoutScans_KeepsItsMarksReadable()
         {
-            string path;
-            FileDataProvider writer = NewWriter(0, out path);
-            writer.AppendMark(Mark(0, "armed"));
-            writer.WriteMark();
-            writer.CloseWriter();
-            writer.MergeMarkFile();
+            string path = WriteFile(0, 0, "armed");
 
             FileDataProvider reader = OpenRead(path);
             Assert.True(reader.ReadInfo());

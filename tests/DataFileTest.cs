@@ -121,11 +121,11 @@ namespace MelviRix.Data.Tests
         }
 
         /// <summary>
-        /// A whole file: scanNum scans from originNo and one mark per label, merged.
+        /// A file of scanNum scans from originNo and one mark per label from originNo on, its writer
+        /// closed but not merged: the marks are still in the side file.
         /// </summary>
-        protected string WriteFile(long originNo, int scanNum, params string[] labels)
+        protected FileDataProvider WriteUnmerged(long originNo, int scanNum, out string path, params string[] labels)
         {
-            string path;
             FileDataProvider provider = NewWriter(originNo, out path);
             Append(provider, originNo, scanNum);
             provider.WriteData();
@@ -135,7 +135,16 @@ namespace MelviRix.Data.Tests
             }
             provider.WriteMark();
             provider.CloseWriter();
-            provider.MergeMarkFile();
+            return provider;
+        }
+
+        /// <summary>
+        /// A whole file: scanNum scans from originNo and one mark per label, merged.
+        /// </summary>
+        protected string WriteFile(long originNo, int scanNum, params string[] labels)
+        {
+            string path;
+            WriteUnmerged(originNo, scanNum, out path, labels).MergeMarkFile();
             return path;
         }
 

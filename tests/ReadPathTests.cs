@@ -101,10 +101,7 @@ namespace MelviRix.Data.Tests
         public void MarkBlock_CarriesValidCrcs()
         {
             string path;
-            FileDataProvider writer = NewWriter(0, out path);
-            writer.AppendMark(Mark(0, "start"));
-            writer.WriteMark();
-            writer.CloseWriter();
+            WriteUnmerged(0, 0, out path, "start");
 
             BinaryDataFileReader reader = new BinaryDataFileReader();
             Assert.True(reader.Open(path + ".mrk"));
