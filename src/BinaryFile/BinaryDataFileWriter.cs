@@ -529,7 +529,7 @@ namespace MelviRix.Data.BinaryFile
             byte[] byteArr = br.ReadBytes(blockHeaderLen);
             blockHeader = StructBytesConvertor.BytesToStruct<SBlockHeader>(byteArr, 0);
 
-            // Header CRC is computed over the bytes as stored, including the old headerCrc value.
+            // Header CRC is computed over the bytes as stored; it leaves out the old headerCrc value.
             blockHeader.headerCrc = CRC16.CalHeaderCrcWithBlockBytes(byteArr);
             byteArr = StructBytesConvertor.StructToBytes(blockHeader);
             binaryWriter.BaseStream.Seek(comDataBlockPos + comDataBlockOffset, SeekOrigin.Begin);
