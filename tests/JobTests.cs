@@ -238,6 +238,16 @@ namespace MelviRix.Data.Tests
             }
             Assert.Contains("disk gone", log.ToString());
             Assert.True(TryTakeElsewhere(name));
+
+            // A thread that ended holding the mutex leaves it abandoned: it is taken all the same,
+            // the action runs and the mutex is released after it.
+            Thread owner = new Thread(() => new Mutex(false, name).WaitOne());
+            owner.Start();
+            owner.Join();
+            bool ran = false;
+            FileMutexExecutor.MutexExec(name, () => ran = true);
+            Assert.True(ran);
+            Assert.True(TryTakeElsewhere(name));
         }
 
         /// <summary>

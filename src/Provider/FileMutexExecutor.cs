@@ -17,7 +17,15 @@ namespace MelviRix.Data.Provider
                 bool getLock = false;
                 try
                 {
-                    getLock = mut.WaitOne(10000);
+                    try
+                    {
+                        getLock = mut.WaitOne(10000);
+                    }
+                    catch (AbandonedMutexException)
+                    {
+                        // Its last owner ended without releasing it; the mutex is ours all the same.
+                        getLock = true;
+                    }
                     action();
                     // The timeout is logged only after the action has already run unlocked.
                     if (!getLock)
