@@ -107,6 +107,11 @@ namespace MelviRix.Data.Tests
                 Assert.Equal(no >= 40 && no < 60 ? LackScan() : Scan(no), reader.GetScanData(no));
             }
             Assert.Equal(new[] { (5L, "before"), (65L, "after") }, reader.Marks.Select(mark => (mark.dataNo, mark.label)));
+            // The gap block starts at the time of its first number, 40 scans of 0.5 s on.
+            byte[] file = File.ReadAllBytes(path);
+            int gapPos = Blocks(file).Where(block => block.kind == 9).ElementAt(1).pos;
+            long ticks = (long)BitConverter.ToUInt64(file, gapPos + 64) * 10000000 + BitConverter.ToUInt32(file, gapPos + 72) * 10000L + BitConverter.ToUInt32(file, gapPos + 76) * 10L;
+            Assert.Equal(Start.AddSeconds(20), new DateTime(1970, 1, 1).AddTicks(ticks));
         }
     }
 }

@@ -1847,7 +1847,7 @@ namespace MelviRix.Data.Provider
             long startNo = NextNo;
             if (startNo <= endNo)
             {
-                DateTime startTime = GetDateTime(comDataBlockList.Last().dataInfoBlock.startTime).AddSeconds(Interval);
+                DateTime startTime = OriginTime.AddSeconds((startNo - OriginNo) * Interval);
                 SComDataBlock comDataBlock = CreateComDataBlock();
                 comDataBlock.dataInfoBlock.dataBlockNo = (uint)comDataBlockList.Count;
                 comDataBlock.dataInfoBlock.scanInterval = (uint)(Interval * 1000 * 1000);
