@@ -764,8 +764,8 @@ namespace MelviRix.Data.Provider
         /// <summary>
         /// Restores the main file from a leftover side file. The main file is cut at the position
         /// of its mark block, and the side file's contents are written there, replacing any old
-        /// mark block. The side file is deleted once it has been read into memory. Nothing happens
-        /// when no side file exists.
+        /// mark block. The side file is deleted once its contents stand in the main file. Nothing
+        /// happens when no side file exists.
         /// </summary>
         public void RecoverFile(string mainFilePath, string markFilePath)
         {
@@ -782,7 +782,6 @@ namespace MelviRix.Data.Provider
                 byte[] bytes = new byte[markFs.Length];
                 markFs.Read(bytes, 0, (int)markFs.Length);
                 markFs.Close();
-                System.IO.File.Delete(markFilePath);
 
                 System.IO.FileStream mainFs = new System.IO.FileStream(mainFilePath, System.IO.FileMode.Open, System.IO.FileAccess.Write);
                 // The length is set one byte past the mark block position and then overwritten
@@ -791,6 +790,7 @@ namespace MelviRix.Data.Provider
                 mainFs.Seek(dataStartPos, System.IO.SeekOrigin.Begin);
                 mainFs.Write(bytes, 0, bytes.Length);
                 mainFs.Close();
+                System.IO.File.Delete(markFilePath);
             }
         }
 
