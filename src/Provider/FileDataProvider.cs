@@ -284,10 +284,10 @@ namespace MelviRix.Data.Provider
             {
                 try
                 {
-                    System.IO.FileStream fs = new System.IO.FileStream(path, System.IO.FileMode.Open, System.IO.FileAccess.Write);
+                    using System.IO.FileStream fs = new System.IO.FileStream(path, System.IO.FileMode.Open, System.IO.FileAccess.Write);
                     if (System.IO.File.Exists(markTempFilePath))
                     {
-                        System.IO.FileStream fs2 = new System.IO.FileStream(markTempFilePath, System.IO.FileMode.Open, System.IO.FileAccess.Read);
+                        using System.IO.FileStream fs2 = new System.IO.FileStream(markTempFilePath, System.IO.FileMode.Open, System.IO.FileAccess.Read);
                         byte[] bytes = new byte[fs2.Length];
                         fs2.Read(bytes, 0, (int)fs2.Length);
                         // The mark block has to land after all data, so the write always goes to
@@ -1567,7 +1567,7 @@ namespace MelviRix.Data.Provider
         {
             System.DateTime startTimeStruct = new System.DateTime(1970, 1, 1, 0, 0, 0);
             TimeSpan ts = dataTime - startTimeStruct;
-            uint timeUnderMicro = (uint)ts.Ticks % (uint)Math.Pow(10, 4) % 10;
+            uint timeUnderMicro = (uint)(ts.Ticks % (long)Math.Pow(10, 4) % 10);
             return timeUnderMicro;
 
         }
