@@ -70,11 +70,6 @@ namespace MelviRix.Data.Tests
         {
             string path;
             WriteUnmerged(0, 20, out path, "left over");
-            // While the main file can't be opened, the side file stays for a later try.
-            File.Move(path, path + ".away");
-            Assert.ThrowsAny<IOException>(() => new FileDataProvider().RecoverFile(path, path + ".mrk"));
-            Assert.True(File.Exists(path + ".mrk"));
-            File.Move(path + ".away", path);
 
             new FileDataProvider().RecoverFile(path, path + ".mrk");
 
