@@ -197,14 +197,14 @@ namespace MelviRix.Data.BinaryFile
                 SComSingleGroupBlock comSingleGroupblock = new SComSingleGroupBlock();
                 comSingleGroupblock.blockHeader = StructBytesConvertor.BytesToStruct<SBlockHeader>(bytes, pos);
 
-                int currentChannelSize = (int)comSingleGroupblock.blockHeader.size;
+                int singleGroupSize = (int)comSingleGroupblock.blockHeader.size;
                 // A size smaller than a header would loop forever, and a size past the end would
                 // overrun the array.
-                if (currentChannelSize < Marshal.SizeOf(typeof(SBlockHeader)) || currentChannelSize > bytes.Length - pos)
+                if (singleGroupSize < Marshal.SizeOf(typeof(SBlockHeader)) || singleGroupSize > bytes.Length - pos)
                     throw new InvalidDataException("Invalid group block size: " + comSingleGroupblock.blockHeader.size);
-                byte[] singleGroupbytes = new byte[currentChannelSize];
-                Array.Copy(bytes, pos, singleGroupbytes, 0, currentChannelSize);
-                pos += currentChannelSize;
+                byte[] singleGroupbytes = new byte[singleGroupSize];
+                Array.Copy(bytes, pos, singleGroupbytes, 0, singleGroupSize);
+                pos += singleGroupSize;
                 // Passes the sliced bytes so the sub-parser sees only this group.
                 ParseComSingleGroupBlockBytes(singleGroupbytes, out comSingleGroupblock, out tempHeaderCrcStatus, out tempBodyCrcStatus);
 
@@ -243,12 +243,12 @@ namespace MelviRix.Data.BinaryFile
             //channel block
             chNum = (int)(comChannelBlock.blockHeader.size - Marshal.SizeOf(typeof(SBlockHeader))) / Marshal.SizeOf(typeof(SChannelBlock));
             comChannelBlock.channelBlocks = new SChannelBlock[chNum];
-            headerSize = Marshal.SizeOf(typeof(SChannelBlock));
-            byte[] singleChannelBytes = new byte[headerSize];
+            int channelSize = Marshal.SizeOf(typeof(SChannelBlock));
+            byte[] singleChannelBytes = new byte[channelSize];
             for (int i = 0; i < chNum; i++)
             {
-                Array.Copy(bytes, pos, singleChannelBytes, 0, headerSize);
-                pos += headerSize;
+                Array.Copy(bytes, pos, singleChannelBytes, 0, channelSize);
+                pos += channelSize;
                 comChannelBlock.channelBlocks[i] = StructBytesConvertor.BytesToStruct<SChannelBlock>(singleChannelBytes, 0);
 
                 if (headerCrcStatus == 1)
@@ -341,16 +341,16 @@ namespace MelviRix.Data.BinaryFile
             int bRet = 0;
             scanDatas = new byte[scanSize * scanNum];
 
-            int tempInt = 0;
+            int scanPadding = 0;
             // Scans are stored padded to 8-byte boundaries; a 13-byte scan occupies 16 bytes.
             if (scanSize % 8 > 0)
             {
-                tempInt = 8 - scanSize % 8;
+                scanPadding = 8 - scanSize % 8;
             }
             for (int i = 0; i < scanNum; i++)
             {
                 //compute filte position;
-                binaryReader.BaseStream.Seek(comDataBlockPos + (startPos + i) * (scanSize + tempInt) + comDataBlockOffset, SeekOrigin.Begin);
+                binaryReader.BaseStream.Seek(comDataBlockPos + (startPos + i) * (scanSize + scanPadding) + comDataBlockOffset, SeekOrigin.Begin);
                 byte[] readScanDatas = binaryReader.ReadBytes(scanSize);
                 // Copies only what was read, so scans past end of file leave zeros in the buffer.
                 Array.Copy(readScanDatas, 0, scanDatas, scanSize * i, readScanDatas.Length);

@@ -213,7 +213,7 @@ namespace MelviRix.Data.BinaryFile
             long bodyLen = scanInfoBlock.blockHeader.size
                 - Marshal.SizeOf(scanInfoBlock.blockFooter)
                 - Marshal.SizeOf(scanInfoBlock.blockHeader);// 这个block的数据区长度
-            long posTmp = binaryWriter.BaseStream.Position;  // 保存当前指针位置
+            long bodyEndPos = binaryWriter.BaseStream.Position;  // 保存当前指针位置
             // bodyLen = size - 8-byte footer - 24-byte header; e.g. size 64 gives a 32-byte body.
             // This lands on the body start only if blockHeader.size matches the bytes actually
             // written.
@@ -222,7 +222,7 @@ namespace MelviRix.Data.BinaryFile
             // stream.
             byte[] body = br.ReadBytes((Int32)bodyLen);// 从body开始处读到body结束处
             scanInfoBlock.blockFooter.bodyCrc = CRC16.Calculate(body, body.Length);
-            binaryWriter.BaseStream.Seek(posTmp, SeekOrigin.Begin);// 重新设定为刚刚保存的指针位置
+            binaryWriter.BaseStream.Seek(bodyEndPos, SeekOrigin.Begin);// 重新设定为刚刚保存的指针位置
             // The footer must follow the body CRC read-back. Position was restored to the body end
             // so the footer is appended there.
             WriteBlockFooter(binaryWriter, scanInfoBlock.blockFooter);

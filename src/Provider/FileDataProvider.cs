@@ -59,7 +59,7 @@ namespace MelviRix.Data.Provider
         /// Next data number to be written to the file. WriteScanData writes from here up to the
         /// buffer end and then moves it to one past that end.
         /// </summary>
-        private long lastWriteDataPos = 0;
+        private long nextWriteDataPos = 0;
         /// <summary>
         /// Number of entries in marks already written to the side file. Only marks after this index
         /// are written on the next WriteMark.
@@ -774,7 +774,7 @@ namespace MelviRix.Data.Provider
                 OpenReader(mainFilePath);
                 ReadMainInfo();
 
-                long dataStartPos = binaryFileReader.comMarkBlockPos;
+                long comMarkBlockPos = binaryFileReader.comMarkBlockPos;
                 CloseReader();
 
                 // merge file
@@ -786,8 +786,8 @@ namespace MelviRix.Data.Provider
                 System.IO.FileStream mainFs = new System.IO.FileStream(mainFilePath, System.IO.FileMode.Open, System.IO.FileAccess.Write);
                 // The length is set one byte past the mark block position and then overwritten
                 // from that position, so any old trailing mark bytes beyond it are dropped.
-                mainFs.SetLength(dataStartPos + 1);
-                mainFs.Seek(dataStartPos, System.IO.SeekOrigin.Begin);
+                mainFs.SetLength(comMarkBlockPos + 1);
+                mainFs.Seek(comMarkBlockPos, System.IO.SeekOrigin.Begin);
                 mainFs.Write(bytes, 0, bytes.Length);
                 mainFs.Close();
                 System.IO.File.Delete(markFilePath);
@@ -826,11 +826,11 @@ namespace MelviRix.Data.Provider
 
                 if (ret)
                 {
-                    byte[] fileIIinfoBytes;
-                    binaryFileReader.ReadFileInfoBlockBytes(out fileIIinfoBytes);
+                    byte[] fileInfoBytes;
+                    binaryFileReader.ReadFileInfoBlockBytes(out fileInfoBytes);
                     int fileInfoBlockResult;
                     int infoBlockResult;
-                    binaryFileReader.ParseFileInfoBlockBytes(fileIIinfoBytes, out fileInfoBlock, out fileInfoBlockResult, out infoBlockResult);
+                    binaryFileReader.ParseFileInfoBlockBytes(fileInfoBytes, out fileInfoBlock, out fileInfoBlockResult, out infoBlockResult);
                     if (fileInfoBlockResult == 0 || infoBlockResult == 0)
                     {
                         ret = false;
@@ -839,11 +839,11 @@ namespace MelviRix.Data.Provider
 
                 if (ret)
                 {
-                    byte[] groupIinfoBytes;
-                    binaryFileReader.ReadComGroupBlockBytes(out groupIinfoBytes);
+                    byte[] groupInfoBytes;
+                    binaryFileReader.ReadComGroupBlockBytes(out groupInfoBytes);
                     int comGroupBlockResult;
                     int singleGroupResult;
-                    binaryFileReader.ParseComGroupBlockBytes(groupIinfoBytes, out comGroupBlock, out comGroupBlockResult, out singleGroupResult);
+                    binaryFileReader.ParseComGroupBlockBytes(groupInfoBytes, out comGroupBlock, out comGroupBlockResult, out singleGroupResult);
                     if (comGroupBlockResult == 0 || singleGroupResult == 0)
                     {
                         ret = false;
@@ -878,7 +878,7 @@ namespace MelviRix.Data.Provider
                     modelCode = GetStrFromUtf8ByteArray(fileInfoBlock.modelCode, System.Text.Encoding.ASCII);
                     fileHeaderStr = GetStrFromUtf8ByteArray(fileInfoBlock.fileHeader, System.Text.Encoding.Unicode);
                     // Continued writes resume at the number right after the last stored scan.
-                    lastWriteDataPos = GetEndDataNo()+1;
+                    nextWriteDataPos = GetEndDataNo()+1;
                 }
 
             }
@@ -961,7 +961,7 @@ namespace MelviRix.Data.Provider
                 {
                     // When there is a gap, the write position jumps to startNo so the skipped
                     // numbers are never written as scans.
-                    lastWriteDataPos = startNo;
+                    nextWriteDataPos = startNo;
                     AddNewLackComDataBlock(startNo-1);
                 }
 
@@ -1165,7 +1165,7 @@ namespace MelviRix.Data.Provider
             comDataBlockList.Add(comDataBlock);
 
             // A new file starts writing at the origin number.
-            lastWriteDataPos = OriginNo;
+            nextWriteDataPos = OriginNo;
 
             return ret;
         }
@@ -1361,7 +1361,7 @@ namespace MelviRix.Data.Provider
         #endregion
         
         /// <summary>
-        /// Appends every buffered scan from lastWriteDataPos through the buffer end to the current
+        /// Appends every buffered scan from nextWriteDataPos through the buffer end to the current
         /// data block. It then rewrites that block's size and count and refreshes the CRCs. Numbers
         /// already dropped from the buffer are only logged. Returns 0.
         /// </summary>
@@ -1369,41 +1369,41 @@ namespace MelviRix.Data.Provider
         {
             // write sacanData
             int resultVal = 0;
-            byte[] lackScanData = null;
+            byte[] scanData = null;
             ArrayList scanDatas = new ArrayList();
             long bufStartNo, bufEndNo;
             GetDataRange(out bufStartNo, out bufEndNo);
-            if (lastWriteDataPos < bufStartNo)
+            if (nextWriteDataPos < bufStartNo)
             {
-                LogWriter.Instance.WriteToLog(EventLogEntryType.Warning, string.Format( "WriteScanData data lack happened. nextWriteDataPos:{0}, buffer startNo:{1}, endNo:{2}, lack data num:{3}", lastWriteDataPos, bufStartNo, bufEndNo, bufStartNo - lastWriteDataPos));
+                LogWriter.Instance.WriteToLog(EventLogEntryType.Warning, string.Format( "WriteScanData data lack happened. nextWriteDataPos:{0}, buffer startNo:{1}, endNo:{2}, lack data num:{3}", nextWriteDataPos, bufStartNo, bufEndNo, bufStartNo - nextWriteDataPos));
             }
             // Numbers before the buffer start are requested here as well, so GetScanData decides
             // what is written for them.
-            for (long i = lastWriteDataPos; i < bufEndNo + 1; i++)  
+            for (long i = nextWriteDataPos; i < bufEndNo + 1; i++)  
             {
-                lackScanData = GetScanData(i);
+                scanData = GetScanData(i);
                 // Each scan is padded to a multiple of 8 bytes. For example, 13 bytes get 3 zero
                 // bytes to make 16. A length of 16 gives a padding of 8, which is skipped.
-                int dataPadding = 8 - (lackScanData.Length % 8);
+                int dataPadding = 8 - (scanData.Length % 8);
                 if (dataPadding < 8)
                 {
                     byte[] tmp = new byte[dataPadding];
-                    byte[] cont = new byte[lackScanData.Length + dataPadding];
-                    lackScanData.CopyTo(cont, 0);
-                    tmp.CopyTo(cont, lackScanData.Length);
-                    lackScanData = cont;
+                    byte[] cont = new byte[scanData.Length + dataPadding];
+                    scanData.CopyTo(cont, 0);
+                    tmp.CopyTo(cont, scanData.Length);
+                    scanData = cont;
                 }
-                scanDatas.Add(lackScanData);
+                scanDatas.Add(scanData);
             }
 
-            // lackScanData is null only when no scan was collected. In that case nothing, not even
+            // scanData is null only when no scan was collected. In that case nothing, not even
             // the write time, is updated.
-            if (lackScanData != null)
+            if (scanData != null)
             {
-                long lastDataNum = bufEndNo + 1 - lastWriteDataPos;
+                long lastDataNum = bufEndNo + 1 - nextWriteDataPos;
                 fileDataNum += lastDataNum;
                 currentBlockDataNum += lastDataNum;
-                lastWriteDataPos = bufEndNo + 1;
+                nextWriteDataPos = bufEndNo + 1;
                 SScanDataBlock scanDataBlock;
                 scanDataBlock = new SScanDataBlock();
                 scanDataBlock.scanDatas = scanDatas;
@@ -1416,9 +1416,9 @@ namespace MelviRix.Data.Provider
                 // The block size is the fixed header plus 16 bytes per channel plus every padded
                 // scan in the block. For example, 4 channels and 1000 scans of 24 bytes give 176 +
                 // 64 + 24000 = 24240.
-                uint blockSize = (uint)(176 + TagNum * 16 + currentBlockDataNum * lackScanData.Length);
-                uint headerSize = (uint)24 + (uint)(currentBlockDataNum * lackScanData.Length);
-                binaryFileWriter.UpdateDataInfo(blockSize, (uint)currentBlockDataNum, TagNum, headerSize, GetComDataBlockOffset(comDataBlockList.Count - 1));
+                uint blockSize = (uint)(176 + TagNum * 16 + currentBlockDataNum * scanData.Length);
+                uint scanDataBlockSize = (uint)24 + (uint)(currentBlockDataNum * scanData.Length);
+                binaryFileWriter.UpdateDataInfo(blockSize, (uint)currentBlockDataNum, TagNum, scanDataBlockSize, GetComDataBlockOffset(comDataBlockList.Count - 1));
                 binaryFileWriter.UpdateMainCrc();
                 binaryFileWriter.UpdateDataComDataBlockCrc(GetComDataBlockOffset(comDataBlockList.Count - 1));
 
@@ -1430,7 +1430,7 @@ namespace MelviRix.Data.Provider
                 //allocate a new comData Block when this one is too big
                 if (blockSize > MaxBlockSize)
                 {
-                    AddNewComDataBlock(this.lastWriteDataPos);
+                    AddNewComDataBlock(this.nextWriteDataPos);
                 }
                 binaryFileWriter.Flush();
             }
@@ -1712,14 +1712,14 @@ namespace MelviRix.Data.Provider
                 SComSingleGroupBlock comSingleGroupBlock = comGroupBlock.comSingleGroup[i];
                 DispSetting.groups[i].groupName = GetStrFromUtf8ByteArray(comSingleGroupBlock.groupInfoBlock.groupName, System.Text.Encoding.Unicode);
                 UInt32 waveNum = comSingleGroupBlock.groupInfoBlock.waveNum;
-                UInt32 wave_num = 0;
+                UInt32 usedWaveNum = 0;
                 for (int j = 0; j < waveNum && j < DataHelper.NUM_WavePerGroup; j++)
                 {
                     SWaveInfoBlock sWaveInfoBlock = comSingleGroupBlock.waveInfoBlocks[j];
                     DispSetting.groups[i].waves[j].use = System.Convert.ToBoolean(sWaveInfoBlock.show);
                     if (DispSetting.groups[i].waves[j].use)
                     {
-                        wave_num++;
+                        usedWaveNum++;
                     }
 
                     DispSetting.groups[i].waves[j].logicalChNo = sWaveInfoBlock.chIndex;
@@ -1755,7 +1755,7 @@ namespace MelviRix.Data.Provider
                     DispSetting.groups[i].waves[j].yAxis.gridValue = sWaveInfoBlock.gridValue;
                 }
 
-                DispSetting.groups[i].use = Convert.ToBoolean(wave_num);
+                DispSetting.groups[i].use = Convert.ToBoolean(usedWaveNum);
             }
         }
 
@@ -1769,7 +1769,7 @@ namespace MelviRix.Data.Provider
             {
                     long startNo, endNo;
                     GetDataRange(out startNo, out endNo);
-                    return (endNo >= lastWriteDataPos) || Marks.Count > FileMarkNum;
+                    return (endNo >= nextWriteDataPos) || Marks.Count > FileMarkNum;
             }
         }
 
