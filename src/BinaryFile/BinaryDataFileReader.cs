@@ -274,7 +274,7 @@ namespace MelviRix.Data.BinaryFile
             headerCrcStatus = GetHeaderCrcStatus(headerBytes, comDataBlock.blockHeader.headerCrc);
 
             //check kind
-            if (comDataBlock.blockHeader.kind != 9u)
+            if (comDataBlock.blockHeader.kind != (uint)BlockKind.BLK_COM_Data)
             {
                 bRet = -1;
                 comDataBlock = new SComDataBlock();
@@ -398,7 +398,7 @@ namespace MelviRix.Data.BinaryFile
             headerCrcStatus = GetHeaderCrcStatus(headerBytes, comDataBlock.blockHeader.headerCrc);
 
             //check kind
-            if (comDataBlock.blockHeader.kind != 9u)
+            if (comDataBlock.blockHeader.kind != (uint)BlockKind.BLK_COM_Data)
             {
                 bRet = -1;
                 comDataBlock = new SComDataBlock();
@@ -470,10 +470,8 @@ namespace MelviRix.Data.BinaryFile
         {
             int bRet = 0;
 
-            SBlockFooter blockfooter = new SBlockFooter();
-            int footerSize = Marshal.SizeOf(blockfooter);
-            blockfooter = StructBytesConvertor.BytesToStruct<SBlockFooter>(binaryReader.ReadBytes(footerSize), 0);
-            blockFooter = blockfooter;
+            int footerSize = Marshal.SizeOf(typeof(SBlockFooter));
+            blockFooter = StructBytesConvertor.BytesToStruct<SBlockFooter>(binaryReader.ReadBytes(footerSize), 0);
 
             return bRet;
         }
@@ -558,20 +556,12 @@ namespace MelviRix.Data.BinaryFile
 
         private int GetHeaderCrcStatus(byte[] bytes, ushort blockHeaderCrc)
         {
-            int bRet = 0;
-            bRet = CRC16.CalHeaderCrcWithBlockBytes(bytes) == blockHeaderCrc ? 1 : 0;
-
-            return bRet;
+            return CRC16.CalHeaderCrcWithBlockBytes(bytes) == blockHeaderCrc ? 1 : 0;
         }
 
         private int GetBodyCrcStatus(byte[] bytes, int blockBodyCrc)
         {
-            int bRet = 0;
-
-            bRet = CRC16.CalBodyCrcWithBlockBytes(bytes) == blockBodyCrc ? 1 : 0;
-
-
-            return bRet;
+            return CRC16.CalBodyCrcWithBlockBytes(bytes) == blockBodyCrc ? 1 : 0;
         }
 
         private byte[] ReadBlockBytes()

@@ -422,12 +422,10 @@ namespace MelviRix.Data.BinaryFile
             Int32 markblockLen = Marshal.SizeOf(typeof(SComMarkBlcok));
             Int32 blockHeaderLen = Marshal.SizeOf(typeof(SBlockHeader));
             Int32 markinfoBlockLen = Marshal.SizeOf(typeof(SMarkInfoBlock));
-            byte[] blockHeaderBytes = new byte[blockHeaderLen];
-            byte[] markinfoBlockBytes = new byte[markinfoBlockLen];
             BinaryReader br = new BinaryReader(fileStream);
             br.BaseStream.Seek(0, SeekOrigin.Begin);
-            blockHeaderBytes = br.ReadBytes(blockHeaderLen);
-            markinfoBlockBytes = br.ReadBytes(markinfoBlockLen);
+            byte[] blockHeaderBytes = br.ReadBytes(blockHeaderLen);
+            byte[] markinfoBlockBytes = br.ReadBytes(markinfoBlockLen);
             UInt16 markBlockHeaderCrc = CRC16.CalHeaderCrcWithBlockBytes(blockHeaderBytes);
             UInt16 markBlockBodyCrc = CRC16.CalBodyCrcWithBlockBytes(markinfoBlockBytes);
             binaryWriter.BaseStream.Seek(22, SeekOrigin.Begin);            
@@ -451,9 +449,8 @@ namespace MelviRix.Data.BinaryFile
             Int32 dataInfoLen = Marshal.SizeOf(typeof(SDataInfoBlock));
             BinaryReader br = new BinaryReader(fileStream);
             br.BaseStream.Seek(dataInfoBlockPos, SeekOrigin.Begin);
-            SDataInfoBlock dataInfo;
             byte[] byteArr = br.ReadBytes(dataInfoLen);
-            dataInfo = StructBytesConvertor.BytesToStruct<SDataInfoBlock>(byteArr, 0);
+            SDataInfoBlock dataInfo = StructBytesConvertor.BytesToStruct<SDataInfoBlock>(byteArr, 0);
             dataInfo.scanInterval = scanInterval;
             byteArr = StructBytesConvertor.StructToBytes(dataInfo);
             binaryWriter.BaseStream.Seek(dataInfoBlockPos, SeekOrigin.Begin);
@@ -505,12 +502,11 @@ namespace MelviRix.Data.BinaryFile
             // Reads FileInfo back from the file so the body CRC covers values patched in place,
             // then rewrites the whole block.
             int ret = 0;
-            SFileInfoBlock fileInfoBlock = new SFileInfoBlock();
             Int32 fileInfoLen = Marshal.SizeOf(typeof(SFileInfoBlock));
             BinaryReader br = new BinaryReader(fileStream);
             br.BaseStream.Seek(fileInfoBlockPos, SeekOrigin.Begin);
             byte[] byteArr = br.ReadBytes(fileInfoLen);
-            fileInfoBlock = StructBytesConvertor.BytesToStruct<SFileInfoBlock>(byteArr,0);
+            SFileInfoBlock fileInfoBlock = StructBytesConvertor.BytesToStruct<SFileInfoBlock>(byteArr,0);
             
             // Only the footer CRC changes. All other bytes are written back as read.
             fileInfoBlock.blockFooter.bodyCrc = CRC16.CalBodyCrcWithBlockBytes(byteArr);
@@ -522,12 +518,11 @@ namespace MelviRix.Data.BinaryFile
         private int UpdateComDataBlockHeaderCrc(long comDataBlockOffset)
         {
             int ret = 0;
-            SBlockHeader blockHeader = new SBlockHeader();
             Int32 blockHeaderLen = Marshal.SizeOf(typeof(SBlockHeader));
             BinaryReader br = new BinaryReader(fileStream);
             br.BaseStream.Seek(comDataBlockPos + comDataBlockOffset, SeekOrigin.Begin);
             byte[] byteArr = br.ReadBytes(blockHeaderLen);
-            blockHeader = StructBytesConvertor.BytesToStruct<SBlockHeader>(byteArr, 0);
+            SBlockHeader blockHeader = StructBytesConvertor.BytesToStruct<SBlockHeader>(byteArr, 0);
 
             // Header CRC is computed over the bytes as stored; it leaves out the old headerCrc value.
             blockHeader.headerCrc = CRC16.CalHeaderCrcWithBlockBytes(byteArr);
@@ -543,13 +538,12 @@ namespace MelviRix.Data.BinaryFile
         private int UpdateDataInfoBodyCrc(long comDataBlockOffset)
         {
             int ret = 0;
-            SDataInfoBlock dataInfo = new SDataInfoBlock();
             Int32 dataInfoLen = Marshal.SizeOf(typeof(SDataInfoBlock));
             Int32 blockHeaderLen = Marshal.SizeOf(typeof(SBlockHeader));
             BinaryReader br = new BinaryReader(fileStream);
             br.BaseStream.Seek(comDataBlockPos + blockHeaderLen + comDataBlockOffset, SeekOrigin.Begin);
             byte[] byteArr = br.ReadBytes(dataInfoLen);
-            dataInfo = StructBytesConvertor.BytesToStruct<SDataInfoBlock>(byteArr,0);
+            SDataInfoBlock dataInfo = StructBytesConvertor.BytesToStruct<SDataInfoBlock>(byteArr,0);
             dataInfo.blockFooter.bodyCrc = CRC16.CalBodyCrcWithBlockBytes(byteArr);
             byteArr = StructBytesConvertor.StructToBytes(dataInfo);
             binaryWriter.BaseStream.Seek(comDataBlockPos + blockHeaderLen + comDataBlockOffset, SeekOrigin.Begin);
@@ -562,14 +556,13 @@ namespace MelviRix.Data.BinaryFile
         private int UpdateScanDataBlockHeaderCrc()
         {
             int ret = 0;
-            SBlockHeader blockHeader = new SBlockHeader();
             Int32 blockHeaderLen = Marshal.SizeOf(typeof(SBlockHeader));
             BinaryReader br = new BinaryReader(fileStream);
             // The scan data header sits immediately before dataStartPos. This is valid only after
             // WriteComDataBlock, WriteNewComDataBlock or UpdateBlockPos has set it.
             br.BaseStream.Seek(dataStartPos - blockHeaderLen, SeekOrigin.Begin);
             byte[] byteArr = br.ReadBytes(blockHeaderLen);
-            blockHeader = StructBytesConvertor.BytesToStruct<SBlockHeader>(byteArr, 0);
+            SBlockHeader blockHeader = StructBytesConvertor.BytesToStruct<SBlockHeader>(byteArr, 0);
             blockHeader.headerCrc = CRC16.CalHeaderCrcWithBlockBytes(byteArr);
             byteArr = StructBytesConvertor.StructToBytes(blockHeader);
             binaryWriter.BaseStream.Seek(dataStartPos - blockHeaderLen, SeekOrigin.Begin);

@@ -1332,7 +1332,7 @@ namespace MelviRix.Data.Provider
             comMarkBlock.markInfoBlock.blockHeader = MakeBlockHeader((uint)System.Runtime.InteropServices.Marshal.SizeOf(typeof(SMarkInfoBlock)), 0, 1, BlockKind.BLK_MarkInfo, BlockVersion.R10101);
             comMarkBlock.markInfoBlock.blockFooter = MakeBlockFooter();
 
-            comMarkBlock.blockHeader = MakeBlockHeader((uint)(0), 0, 1, BlockKind.BLK_COM_Mark, BlockVersion.R10101);
+            comMarkBlock.blockHeader = MakeBlockHeader(0, 0, 1, BlockKind.BLK_COM_Mark, BlockVersion.R10101);
 
             return ret;
         }
@@ -1407,7 +1407,6 @@ namespace MelviRix.Data.Provider
                 SScanDataBlock scanDataBlock;
                 scanDataBlock = new SScanDataBlock();
                 scanDataBlock.scanDatas = scanDatas;
-                int TagNum = this.TagNum;
 
                 STimeType writeTime = GetTime(DateTime.Now);
 
@@ -1417,7 +1416,7 @@ namespace MelviRix.Data.Provider
                 // scan in the block. For example, 4 channels and 1000 scans of 24 bytes give 176 +
                 // 64 + 24000 = 24240.
                 uint blockSize = (uint)(176 + TagNum * 16 + currentBlockDataNum * scanData.Length);
-                uint scanDataBlockSize = (uint)24 + (uint)(currentBlockDataNum * scanData.Length);
+                uint scanDataBlockSize = 24 + (uint)(currentBlockDataNum * scanData.Length);
                 binaryFileWriter.UpdateDataInfo(blockSize, (uint)currentBlockDataNum, TagNum, scanDataBlockSize, GetComDataBlockOffset(comDataBlockList.Count - 1));
                 binaryFileWriter.UpdateMainCrc();
                 binaryFileWriter.UpdateDataComDataBlockCrc(GetComDataBlockOffset(comDataBlockList.Count - 1));
@@ -1549,9 +1548,9 @@ namespace MelviRix.Data.Provider
             STimeType time = new STimeType();
             System.DateTime startTimeStruct = new System.DateTime(1970, 1, 1, 0, 0, 0);
             TimeSpan ts = dataTime - startTimeStruct;
-            double time1 = (ts.Ticks / (int)Math.Pow(10, 7));
-            double time2 = ts.Ticks % (int)Math.Pow(10, 7) / (int)Math.Pow(10, 4);
-            double time3 = ts.Ticks % (int)Math.Pow(10, 7) % (int)Math.Pow(10, 4) / 10;
+            double time1 = (ts.Ticks / TimeSpan.TicksPerSecond);
+            double time2 = ts.Ticks % TimeSpan.TicksPerSecond / TimeSpan.TicksPerMillisecond;
+            double time3 = ts.Ticks % TimeSpan.TicksPerSecond % TimeSpan.TicksPerMillisecond / TimeSpan.TicksPerMicrosecond;
 
             time.time = (ulong)time1;
             time.milliSecond = (uint)time2;
@@ -1567,7 +1566,7 @@ namespace MelviRix.Data.Provider
         {
             System.DateTime startTimeStruct = new System.DateTime(1970, 1, 1, 0, 0, 0);
             TimeSpan ts = dataTime - startTimeStruct;
-            uint timeUnderMicro = (uint)(ts.Ticks % (long)Math.Pow(10, 4) % 10);
+            uint timeUnderMicro = (uint)(ts.Ticks % TimeSpan.TicksPerMillisecond % TimeSpan.TicksPerMicrosecond);
             return timeUnderMicro;
 
         }
@@ -1579,7 +1578,7 @@ namespace MelviRix.Data.Provider
         private DateTime GetDateTime(STimeType time)
         {
             DateTime startTimeStruct = new System.DateTime(1970, 1, 1, 0, 0, 0);
-            TimeSpan ts = TimeSpan.FromTicks((long)time.time * 10000000 + time.milliSecond * 10000L + time.microSecond * 10L);
+            TimeSpan ts = TimeSpan.FromTicks((long)time.time * TimeSpan.TicksPerSecond + time.milliSecond * TimeSpan.TicksPerMillisecond + time.microSecond * TimeSpan.TicksPerMicrosecond);
             return startTimeStruct + ts;
         }
 
@@ -1799,8 +1798,7 @@ namespace MelviRix.Data.Provider
             long blockSize = 0;
             foreach (SComDataBlock item in comDataBlockList)
             {
-                SComDataBlock comDataBlock = item;
-                blockSize += (long)comDataBlock.scanInfoBlock.dataSize * (long)comDataBlock.dataInfoBlock.dataNum;
+                blockSize += (long)item.scanInfoBlock.dataSize * item.dataInfoBlock.dataNum;
             }
             return blockSize;
         }
